@@ -1,0 +1,8 @@
+namespace MovieMaker.LogFactory
+{
+    public enum LogType
+    {
+        INFO,
+        ERROR
+    }
+}

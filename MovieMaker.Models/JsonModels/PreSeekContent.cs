@@ -1,0 +1,7 @@
+namespace MovieMaker.Models.JsonModels
+{
+    public class PreSeekContent
+    {
+        public int Position { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace MovieMaker.Models.JsonModels
+{
+    public class ProjectContent
+    {
+        public string FileName { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace MovieMaker.Models.JsonModels
+{
+    public class VolumeContent
+    {
+        public string Volume { get; set; }
+    }
+}

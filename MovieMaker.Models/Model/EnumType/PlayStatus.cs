@@ -1,0 +1,9 @@
+namespace MovieMaker.Models.Model.EnumType
+{
+    public enum PlayStatus
+    {
+        PLAY,
+        PAUSE,
+        CLEAR
+    }
+}

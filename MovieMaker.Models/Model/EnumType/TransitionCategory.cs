@@ -1,0 +1,8 @@
+namespace MovieMaker.Models.Model.EnumType
+{
+    public enum TransitionCategory
+    {
+        Video,
+        Audio
+    }
+}

@@ -1,0 +1,7 @@
+namespace MovieMaker.Models.Model
+{
+    public class PalyerViewScreenshot
+    {
+        public string FilePath { get; set; }
+    }
+}

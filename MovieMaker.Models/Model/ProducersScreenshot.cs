@@ -1,0 +1,7 @@
+namespace MovieMaker.Models.Model
+{
+    public class ProducersScreenshot
+    {
+        public string FilePath { get; set; }
+    }
+}
