@@ -42,7 +42,9 @@ namespace MovieMaker.PreviewService
             // Stops a still-running worker so a second loop never dequeues from the same queue.
             if (_cancellationToken != null && _cancellationToken.IsCancellationRequested == false && _workTask != null && _workTask.IsCompleted == false) Stop();
             _cancellationToken = new CancellationTokenSource();
-            _workTask = Task.Factory.StartNew(DoWork);
+            // The worker keeps its own token, so a Stop ends it even when a new Start follows at once.
+            CancellationToken ct = _cancellationToken.Token;
+            _workTask = Task.Factory.StartNew(() => DoWork(ct));
         }
 
         /// <summary>
@@ -66,12 +68,11 @@ namespace MovieMaker.PreviewService
         /// <param name="item">項目</param>
         public void Push(T item) => _stack.Enqueue(item);
 
-        private void DoWork()
+        private void DoWork(CancellationToken ct)
         {
-            while (_cancellationToken != null && _cancellationToken.IsCancellationRequested == false)
+            //檢查是否有執行緒需要取消
+            while (ct.IsCancellationRequested == false)
             {
-                //檢查是否有執行緒需要取消
-                CancellationToken ct = _cancellationToken.Token;
                 if(_stack.TryDequeue(out T obj))
                 {
                     if (obj != null)

@@ -37,6 +37,17 @@ namespace MovieMaker.PreviewService
 
         public List<T> ToList() => _stack.ToList();
 
+        /// <summary>
+        /// Takes every item still on the stack, so the worker can no longer pop any of them.
+        /// </summary>
+        public List<T> PopAll()
+        {
+            var items = new List<T>();
+            while (_stack.TryPop(out T item))
+                items.Add(item);
+            return items;
+        }
+
         public void Clear() => _stack.Clear();
 
         /// <summary>
@@ -50,7 +61,9 @@ namespace MovieMaker.PreviewService
             // Items pushed before Start are dropped, so the new worker starts empty.
             _stack.Clear();
             _cancellationToken = new CancellationTokenSource();
-            _workTask = Task.Factory.StartNew(DoWork);
+            // The worker keeps its own token, so a Stop ends it even when a new Start follows at once.
+            CancellationToken ct = _cancellationToken.Token;
+            _workTask = Task.Factory.StartNew(() => DoWork(ct));
         }
 
         /// <summary>
@@ -81,12 +94,11 @@ namespace MovieMaker.PreviewService
             _stack.Push(item);
         }
 
-        private void DoWork()
+        private void DoWork(CancellationToken ct)
         {
-            while (_cancellationToken != null && _cancellationToken.IsCancellationRequested == false)
+            //檢查是否有執行緒需要取消
+            while (ct.IsCancellationRequested == false)
             {
-                //檢查是否有執行緒需要取消
-                CancellationToken ct = _cancellationToken.Token;
                 if(_stack.TryPop(out T obj))
                 {
                     // Null items are popped and skipped without calling the callback.

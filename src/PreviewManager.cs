@@ -557,7 +557,7 @@ namespace MovieMaker.PreviewService
             {
                 seekModel.Frame = frame;
                 //执行最近的命令 其他命令放弃
-                _newestQueue?.ToList().ForEach(t =>
+                _newestQueue?.PopAll().ForEach(t =>
                 {
                     t.Complete?.BeginInvoke(null,t);
                 });
@@ -790,8 +790,7 @@ namespace MovieMaker.PreviewService
                 }
                 
                 //得到的最后一次总帧数 seek到这一帧
-                Interlocked.Decrement(ref PRE_GETTOTALFRAME);
-                if (PRE_GETTOTALFRAME <= 0)
+                if (Interlocked.Decrement(ref PRE_GETTOTALFRAME) <= 0)
                 {
                     _totalFrame = totalFrame;
                     if (_totalFrame < 0)
@@ -1302,8 +1301,8 @@ namespace MovieMaker.PreviewService
 
         public void Dispose()
         {
-            // The progress queue is not stopped here.
             _newestQueue?.Stop();
+            _notifyProgressQueue?.Stop();
             _ipcContainer.RemoveCommandCompleted(OnCommandCompleted);
             _playTimer?.Dispose();
         }

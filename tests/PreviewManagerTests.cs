@@ -28,7 +28,7 @@ namespace MovieMaker.PreviewService.Tests
             _manager.AddPreviewEvent("test", status => Record(status), progress => Record(progress), () => Interlocked.Increment(ref _completed));
         }
 
-        public void Dispose() => Release(_manager);
+        public void Dispose() => _manager.Dispose();
 
         private void Record(object item)
         {
@@ -319,7 +319,7 @@ namespace MovieMaker.PreviewService.Tests
         {
             var videoOnly = new PreviewManager(EPort.Preview, true);
             Assert.True(videoOnly.ClearProject(false, 1));
-            Release(videoOnly);
+            videoOnly.Dispose();
 
             Assert.Equal("PREPLAY", Commands().Last());
             var tracks = Engine.Layout["Tracks"];
@@ -364,7 +364,7 @@ namespace MovieMaker.PreviewService.Tests
             WaitFor(() => disposedCalls == 1 && _completed == 1);
             Assert.True(disposed.IsCommandComplete());
 
-            Release(disposed);
+            disposed.Dispose();
             disposed.Seek(new SeekModel { Frame = 50 });
             _manager.GetTotalFrame();
             var done = new ManualResetEventSlim();

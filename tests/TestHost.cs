@@ -13,7 +13,6 @@ using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows;
 using Xunit;
@@ -56,17 +55,6 @@ namespace MovieMaker.PreviewService.Tests
             lock (Engine.Received)
                 Engine.Received.Clear();
             return container;
-        }
-
-        /// <summary>
-        /// Disposes the manager and stops its progress queue, which Dispose leaves running: under
-        /// Mono each such worker holds a pool thread, and the pool adds threads slowly.
-        /// </summary>
-        public static void Release(PreviewManager manager)
-        {
-            manager.Dispose();
-            object queue = typeof(PreviewManager).GetField("_notifyProgressQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
-            queue.GetType().GetMethod("Stop").Invoke(queue, null);
         }
 
         public static void WaitFor(Func<bool> condition)
