@@ -13,7 +13,7 @@ namespace MovieMaker.PreviewService
     class NewestQueue<T>
     {
         // 處理執行序
-        private ConcurrentQueue<T> _stack;
+        private ConcurrentQueue<T> _queue;
         private Task _workTask;
         private CancellationTokenSource _cancellationToken;
         private Action<T> _workAction;
@@ -25,7 +25,7 @@ namespace MovieMaker.PreviewService
         public NewestQueue(int sleepTime = 10)
         {
             _sleepTime = sleepTime;
-            _stack = new ConcurrentQueue<T>();
+            _queue = new ConcurrentQueue<T>();
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace MovieMaker.PreviewService
             int count = 0;
             // Gives the worker up to about two seconds to empty the queue; items left after that
             // stay queued for the next Start.
-            while (_stack.Count > 0 && count++ <= 40)
+            while (_queue.Count > 0 && count++ <= 40)
                 Thread.Sleep(50);
             _cancellationToken.Cancel();
             _cancellationToken = null;
@@ -66,14 +66,14 @@ namespace MovieMaker.PreviewService
         /// 把收到封包事件丟到處理隊列，用以避免資料處理過久阻塞導致整個系統 Miss 資料
         /// </summary>
         /// <param name="item">項目</param>
-        public void Push(T item) => _stack.Enqueue(item);
+        public void Push(T item) => _queue.Enqueue(item);
 
         private void DoWork(CancellationToken ct)
         {
             //檢查是否有執行緒需要取消
             while (ct.IsCancellationRequested == false)
             {
-                if(_stack.TryDequeue(out T obj))
+                if(_queue.TryDequeue(out T obj))
                 {
                     if (obj != null)
                         _workAction?.Invoke(obj);
@@ -81,7 +81,7 @@ namespace MovieMaker.PreviewService
                     
 
                 // Sleeps only when the queue is empty, so queued items are handed on back to back.
-                if (_stack.Count <= 0)
+                if (_queue.Count <= 0)
                     Thread.Sleep(_sleepTime);
             }
 
