@@ -52,7 +52,7 @@ namespace MovieMaker.PreviewService
         /// Holds pending seek requests. _Seek empties it before pushing, so only the newest seek
         /// reaches the engine.
         /// </summary>
-        NewestStack<SeekModel> _newestQueue;
+        NewestStack<SeekModel> _seekStack;
 
         /// <summary>
         /// Progress notifications are queued here and handed to listeners by DoNotifyProgressQueue.
@@ -118,7 +118,7 @@ namespace MovieMaker.PreviewService
         /// <returns></returns>
         public int GetCppCurrentFrame()
         {
-            return GETCURRENTPOS();
+            return GetCurrentPos();
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace MovieMaker.PreviewService
 
         private void NotifyCurrentPoint(Action notifyFinish)
         {
-            _currentFrame = GETCURRENTPOS();
+            _currentFrame = GetCurrentPos();
             NotifyProgressChanged("", _currentFrame, notifyFinish);
         }
 
@@ -336,7 +336,7 @@ namespace MovieMaker.PreviewService
                 var response = _ipcContainer.Send(_ePort, command);
 
                 result = response.ToBoolean();
-                _currentFrame = GETCURRENTPOS();
+                _currentFrame = GetCurrentPos();
             }
 
             NotifyProgressChanged("", _currentFrame, () =>
@@ -377,7 +377,7 @@ namespace MovieMaker.PreviewService
                 var response = _ipcContainer.Send(_ePort, command);
 
                 result = response.ToBoolean();
-                _currentFrame = GETCURRENTPOS();
+                _currentFrame = GetCurrentPos();
             }
 
             NotifyProgressChanged("", _currentFrame, () =>
@@ -541,7 +541,7 @@ namespace MovieMaker.PreviewService
             // queued, because total + 1 fails the check below.
             if (frame > _totalFrame)
             {
-                if (GETCURRENTPOS() < _totalFrame)
+                if (GetCurrentPos() < _totalFrame)
                 {
                     frame = _totalFrame;
                 }
@@ -557,13 +557,13 @@ namespace MovieMaker.PreviewService
             {
                 seekModel.Frame = frame;
                 //执行最近的命令 其他命令放弃
-                _newestQueue?.PopAll().ForEach(t =>
+                _seekStack?.PopAll().ForEach(t =>
                 {
                     t.Complete?.BeginInvoke(null,t);
                 });
                 //工作队列
-                _newestQueue?.Clear();
-                _newestQueue?.Push(seekModel, true);
+                _seekStack?.Clear();
+                _seekStack?.Push(seekModel, true);
             }
             NotifyProgressChanged(seekModel.SourceId, _currentFrame, null,false, seekModel.Tag);
         }
@@ -713,11 +713,11 @@ namespace MovieMaker.PreviewService
         private void NotifyPlayStatusChanged()
         {
             _isDragStart = false;
-            foreach (var evek in _dicPreviewEvent)
+            foreach (var pair in _dicPreviewEvent)
             {
                 // PlayStatusChange is called without a null check, so every registered source must
                 // supply it.
-                evek.Value.PlayStatusChange(_status);
+                pair.Value.PlayStatusChange(_status);
             }
         }
 
@@ -753,7 +753,7 @@ namespace MovieMaker.PreviewService
             }
             return _totalFrame;
         }
-        private int PRE_GETTOTALFRAME;// 在总帧数不一致时用来获取最后一次的总帧数
+        private int _pendingTotalFrameRequests;// 在总帧数不一致时用来获取最后一次的总帧数
 
         /// <summary>
         /// 更新总帧数
@@ -761,7 +761,7 @@ namespace MovieMaker.PreviewService
         /// <returns></returns>
         public void UpdateTotalFrame(int seekFrame=-1, object tag = null)
         {
-            /*超高框架在第一次+字幕可能出现 更新速度慢于seek 使用PRE_GETTOTALFRAME解决这一问题*/
+            /*超高框架在第一次+字幕可能出现 更新速度慢于seek 使用_pendingTotalFrameRequests解决这一问题*/
             if (seekFrame < 0)
             {
                 seekFrame = 0;
@@ -777,7 +777,7 @@ namespace MovieMaker.PreviewService
             // The counter tracks replies still outstanding. Only the reply that brings it to zero
             // or below applies its total and seeks, so older replies that come back late cannot
             // overwrite a newer length.
-            Interlocked.Increment(ref PRE_GETTOTALFRAME);
+            Interlocked.Increment(ref _pendingTotalFrameRequests);
             _ipcContainer.SendAsync(_ePort, command, (msg) =>
             {
                 const string sourceId= "UpdateTotalFrame";
@@ -790,7 +790,7 @@ namespace MovieMaker.PreviewService
                 }
                 
                 //得到的最后一次总帧数 seek到这一帧
-                if (Interlocked.Decrement(ref PRE_GETTOTALFRAME) <= 0)
+                if (Interlocked.Decrement(ref _pendingTotalFrameRequests) <= 0)
                 {
                     _totalFrame = totalFrame;
                     if (_totalFrame < 0)
@@ -845,10 +845,10 @@ namespace MovieMaker.PreviewService
         {
             if (ePort == _ePort)
             {
-                foreach (var evek in _dicPreviewEvent)
+                foreach (var pair in _dicPreviewEvent)
                 {
                     // The call is asynchronous, so listeners run off the IPC callback thread.
-                    evek.Value.CommandCompleted?.BeginInvoke(null, null);
+                    pair.Value.CommandCompleted?.BeginInvoke(null, null);
                 }
             }
         }
@@ -863,9 +863,9 @@ namespace MovieMaker.PreviewService
 
         private void SetNewestQueue()
         {
-            _newestQueue = new NewestStack<SeekModel>(10);
-            _newestQueue.AddWorkEvent(SeekPreSeekEvent);
-            _newestQueue.Start();
+            _seekStack = new NewestStack<SeekModel>(10);
+            _seekStack.AddWorkEvent(SeekPreSeekEvent);
+            _seekStack.Start();
             
 
             _notifyProgressQueue = new NewestQueue<PlayProgressInfo>(10);
@@ -927,7 +927,7 @@ namespace MovieMaker.PreviewService
             if (_status != PlayStatus.PLAY)
                 return;
 
-            int frame = GETCURRENTPOS();
+            int frame = GetCurrentPos();
             //获取完成后可能已不在播放状态
             if (_status != PlayStatus.PLAY)
                 return;
@@ -947,7 +947,7 @@ namespace MovieMaker.PreviewService
         /// 获取拼接序列当前播放的帧数
         /// </summary>
         /// <returns></returns>
-        private int GETCURRENTPOS()
+        private int GetCurrentPos()
         {
             var command = new CommandModel
             {
@@ -973,7 +973,7 @@ namespace MovieMaker.PreviewService
             // TotalFrame is the last index, so one is added back to get a count. 249 becomes 250,
             // and 0 stays 0 and is not shown as 1.
             int totalFrame = TotalFrame == 0 ? 0 : TotalFrame + 1;
-            var stProcess = new PlayProgressInfo
+            var progressInfo = new PlayProgressInfo
             {
                 CurrentFrameNo = frame,
                 TotalFrameNo = totalFrame,
@@ -987,29 +987,29 @@ namespace MovieMaker.PreviewService
             };
             
 
-            _notifyProgressQueue.Push(stProcess);
+            _notifyProgressQueue.Push(progressInfo);
         }
 
         /// <summary>
         /// 停止状态下 进度改变 自动恢复状态
         /// </summary>
-        /// <param name="stProcess"></param>
-        private void DoNotifyProgressQueue(PlayProgressInfo stProcess)
+        /// <param name="progressInfo"></param>
+        private void DoNotifyProgressQueue(PlayProgressInfo progressInfo)
         {
             // Timer updates that are still queued are dropped once playback has left PLAY. This
             // keeps a stale frame from overwriting the position set by a pause or stop.
-            if (_status != PlayStatus.PLAY && stProcess.IsPlaying)
+            if (_status != PlayStatus.PLAY && progressInfo.IsPlaying)
                 return;
 
-            foreach (var evek in _dicPreviewEvent)
+            foreach (var pair in _dicPreviewEvent)
             {
-                evek.Value.PlayProgressChanged?.Invoke(stProcess);
+                pair.Value.PlayProgressChanged?.Invoke(progressInfo);
             }
 
             // NotifyFinish runs only after all listeners have received the progress. Because of
             // the check above, it never runs for a dropped timer update, which sets no callback
             // anyway.
-            stProcess?.NotifyFinish?.Invoke();
+            progressInfo?.NotifyFinish?.Invoke();
         }
 
         private void BeginNotifyProgress(IAsyncResult ia)
@@ -1173,10 +1173,10 @@ namespace MovieMaker.PreviewService
         private List<JsonActionBase> CreateAttachTrack(string trackId, string halign="", string valign="")
         {
             List<JsonActionBase> resultList = new List<JsonActionBase>();
-            var attachTracContent = new AddTrackContent(TrackType.Video, trackId, false);
-            resultList.Add(new JsonActionBase(MovieCommand.ADD_TRACK, attachTracContent));
+            var attachTrackContent = new AddTrackContent(TrackType.Video, trackId, false);
+            resultList.Add(new JsonActionBase(MovieCommand.ADD_TRACK, attachTrackContent));
 
-            var addTransitionContent = CreateTrackTransition("Track0", attachTracContent.ID, 0);
+            var addTransitionContent = CreateTrackTransition("Track0", attachTrackContent.ID, 0);
             // The Property dictionary is only created when an alignment is given. With no
             // alignment, Property stays unset.
             if (!string.IsNullOrEmpty(halign))
@@ -1196,10 +1196,10 @@ namespace MovieMaker.PreviewService
 
             // Attach tracks mix into AudioTrack0 and AudioTrack1 even when CreateEmptyTrack was
             // asked for no audio track.
-            var audioTransitionContent = CreateAudioTrackTransition(attachTracContent.ID, "AudioTrack0", 0);
+            var audioTransitionContent = CreateAudioTrackTransition(attachTrackContent.ID, "AudioTrack0", 0);
             resultList.Add(new JsonActionBase(MovieCommand.ADD_TRANSITION, audioTransitionContent));
 
-            var audioTransitionContent1 = CreateAudioTrackTransition(attachTracContent.ID, "AudioTrack1", 0);
+            var audioTransitionContent1 = CreateAudioTrackTransition(attachTrackContent.ID, "AudioTrack1", 0);
             resultList.Add(new JsonActionBase(MovieCommand.ADD_TRANSITION, audioTransitionContent1));
 
             return resultList;
@@ -1301,7 +1301,7 @@ namespace MovieMaker.PreviewService
 
         public void Dispose()
         {
-            _newestQueue?.Stop();
+            _seekStack?.Stop();
             _notifyProgressQueue?.Stop();
             _ipcContainer.RemoveCommandCompleted(OnCommandCompleted);
             _playTimer?.Dispose();
