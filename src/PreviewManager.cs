@@ -1124,7 +1124,7 @@ namespace MovieMaker.PreviewService
             // The TrackTransition track is added last, after all numbered attach tracks.
             multActions.AddRange(CreateAttachTrack("TrackTransition"));
             var ncmd = _ipcContainer.BuildMultActionCommand(multActions);
-            var response = _ipcContainer.Send(_ePort, ncmd);
+            _ipcContainer.Send(_ePort, ncmd);
         }
 
         /// <summary>
