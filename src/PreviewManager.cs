@@ -562,7 +562,6 @@ namespace MovieMaker.PreviewService
                     t.Complete?.BeginInvoke(null,t);
                 });
                 //工作队列
-                _seekStack?.Clear();
                 _seekStack?.Push(seekModel, true);
             }
             NotifyProgressChanged(seekModel.SourceId, _currentFrame, null,false, seekModel.Tag);
